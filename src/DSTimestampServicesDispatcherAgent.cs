@@ -104,13 +104,13 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
                 content.Append("&prodString=");
                 content.Append(product);
                 content.Append("&tsOrg=");
-                // HtmlDecode(null) yields null and UrlEncode then yields null, so a missing
+                // A null field is appended to "" before HtmlDecode, so a missing
                 // organization or email leaves its parameter empty.
-                content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(organization)))));
+                content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(organization + "")))));
                 content.Append("&tsNIF=");
                 content.Append(nipc);
                 content.Append("&tsEmail=");
-                content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(email)))));
+                content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(email + "")))));
 
 
                 // Throws when the setting is missing. Optional fields are sent only when it equals

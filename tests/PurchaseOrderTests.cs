@@ -57,6 +57,18 @@ namespace Tests
                          new[] { persisted.InternalId, persisted.ExternalId, persisted.EventDescription });
         }
 
+        [Fact]
+        public void OrderWithoutOrganizationOrEmailSendsThemEmpty()
+        {
+            var item = new OutboxItem { ContentData = "<data><order>2</order><value>5</value><product>P</product><nipc>1</nipc></data>" };
+
+            using (var provider = new TestProvider(Prefix, 200, "2 order"))
+            {
+                Assert.False(Assert.Single(Send(item, new CommunicationAddress())).HasErrors);
+                Assert.EndsWith("&tsOrg=&tsNIF=1&tsEmail=", provider.RequestUrl);
+            }
+        }
+
         [Theory]
         [InlineData(false, "1 order", "No recipient specified.")]
         [InlineData(true, "-1 invalid value", "Bad Result: -1 invalid value")]

@@ -70,7 +70,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(false, "1 order", "No recipient specified.")]
+        [InlineData(false, null, "No recipient specified.")]
         [InlineData(true, "-1 invalid value", "Bad Result: -1 invalid value")]
         [InlineData(true, null, null)]
         public void FailedOrderGivesOneErrorReport(bool withRecipient, string reply, string message)

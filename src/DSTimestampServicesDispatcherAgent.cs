@@ -94,9 +94,9 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
 
                 var content = new StringBuilder();
                 content.Append(ConfigurationManager.AppSettings["DSTimestampServiceURL"]);
-                // The order reference is a fixed literal. The "order" element from the XML is not
-                // sent here and is only stored as InternalId.
-                content.Append("?ordRef=Fenlalio_123");
+                // The "order" element is sent as the order reference and also stored as InternalId.
+                content.Append("?ordRef=");
+                content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(order + "")))));
                 content.Append("&value=");
                 // value, product, nipc, postalcode, country and telefone are appended without URL
                 // encoding, so a "&" or space in them changes the query.

@@ -36,7 +36,7 @@ namespace Tests
                               "<organization>Caçador &amp; Filhos</organization><nipc>500100200</nipc><email>a@b.pt</email>" +
                               "<city>Porto</city><telefone>220000000</telefone></data>"
             };
-            const string query = "/order?ordRef=Fenlalio_123&value=100&prodString=TS100&tsOrg=Ca%e7ador+%26+Filhos" +
+            const string query = "/order?ordRef=ORD-7&value=100&prodString=TS100&tsOrg=Ca%e7ador+%26+Filhos" +
                                  "&tsNIF=500100200&tsEmail=a%40b.pt&tsCity=Porto&tsTel=220000000";
 
             using (var provider = new TestProvider(Prefix, 200, "1 order 7"))

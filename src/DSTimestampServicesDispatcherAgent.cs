@@ -95,20 +95,18 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
                 var content = new StringBuilder();
                 content.Append(ConfigurationManager.AppSettings["DSTimestampServiceURL"]);
                 // The "order" element is sent as the order reference and also stored as InternalId.
+                // A null field is appended to "" before HtmlDecode, so a missing field leaves its
+                // parameter empty.
                 content.Append("?ordRef=");
                 content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(order + "")))));
                 content.Append("&value=");
-                // value, product, nipc, postalcode, country and telefone are appended without URL
-                // encoding, so a "&" or space in them changes the query.
-                content.Append(value);
+                content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(value + "")))));
                 content.Append("&prodString=");
-                content.Append(product);
+                content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(product + "")))));
                 content.Append("&tsOrg=");
-                // A null field is appended to "" before HtmlDecode, so a missing
-                // organization or email leaves its parameter empty.
                 content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(organization + "")))));
                 content.Append("&tsNIF=");
-                content.Append(nipc);
+                content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(nipc + "")))));
                 content.Append("&tsEmail=");
                 content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(email + "")))));
 
@@ -125,7 +123,7 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
                     if (!string.IsNullOrEmpty(postalcode))
                     {
                         content.Append("&tsPCode=");
-                        content.Append(postalcode);
+                        content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(postalcode)))));
                     }
                     if (!string.IsNullOrEmpty(city))
                     {
@@ -135,12 +133,12 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
                     if (!string.IsNullOrEmpty(country))
                     {
                         content.Append("&tsCountry=");
-                        content.Append(country);
+                        content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(country)))));
                     }
                     if (!string.IsNullOrEmpty(telefone))
                     {
                         content.Append("&tsTel=");
-                        content.Append(telefone);
+                        content.Append(HttpUtility.UrlEncode(Encoding.Convert(utf8, iso88591, utf8.GetBytes(HttpUtility.HtmlDecode(telefone)))));
                     }
                 }
 

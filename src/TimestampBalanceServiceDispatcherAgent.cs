@@ -15,8 +15,7 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
 {
     /// <summary>
     /// Asks the provider for a customer's timestamp balance and expiry. The result is always
-    /// returned as a single TimestampBalanceDeliveryReport, except when a communication error is
-    /// followed by a response read as well.
+    /// returned as a single TimestampBalanceDeliveryReport.
     /// </summary>
     public class TimestampBalanceServiceDispatcherAgent : DispatcherAgentBase
     {
@@ -97,8 +96,11 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
                         }
                     }
 
-                    // Validates the response
-                    this.ReadProviderResponse(response, timestampBalanceOutboxItem.UseJsonCommunication, deliveryReports);
+                    // Validates the response, unless the communication error is already reported
+                    if (deliveryReports.Count == 0)
+                    {
+                        this.ReadProviderResponse(response, timestampBalanceOutboxItem.UseJsonCommunication, deliveryReports);
+                    }
 
                 }
                 catch (Exception ex)

@@ -65,17 +65,15 @@ namespace Tests
         }
 
         [Fact]
-        public void PlainModeHttpErrorIsReportedThenTheEmptyResponse()
+        public void PlainModeHttpErrorGivesOneCommunicationReport()
         {
             using (new TestProvider(Prefix, 500, "99"))
             {
-                var reports = Ask(BalanceItem(false));
+                var report = Assert.Single(Ask(BalanceItem(false)));
 
-                Assert.Equal(2, reports.Length);
-                Assert.All(reports, r => Assert.Equal(TimestampBalanceDeliveryReportErrorEnum.Communication, r.ErrorType));
-                Assert.True(reports[0].HasErrors);
-                Assert.NotEmpty(reports[0].ErrorMessage);
-                Assert.Equal("The response is empty!", reports[1].ErrorMessage);
+                Assert.Equal(TimestampBalanceDeliveryReportErrorEnum.Communication, report.ErrorType);
+                Assert.True(report.HasErrors);
+                Assert.Contains("500", report.ErrorMessage);
             }
         }
     }

@@ -30,9 +30,9 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
     public class DSTimestampServicesDispatcherAgent : DispatcherAgentBase
     {
         
-        #region Private Methods
+        #region Public Methods
 
-        public override System.Collections.Generic.IEnumerable<DeliveryReport> SendItem(
+        public override IEnumerable<DeliveryReport> SendItem(
                                                                        OutboxItem item,
                                                                        IEnumerable<CommunicationAddress> targetRecipients,
                                                                        bool isAsyncCall)
@@ -233,6 +233,10 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
 
             return deliveryReports;
         }
+
+        #endregion
+
+        #region Private Methods
 
         private void UpdatePET(OutboxItem outboxItem,string internalId, string externalId, string description)
         {

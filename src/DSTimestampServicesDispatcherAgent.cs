@@ -151,10 +151,8 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
 
                 try
                 {
-                    X509Certificate cert = null;
-
                     // Exportable lets the private key be exported from the loaded PFX.
-                    cert = new X509Certificate(certificatePath, certificatePassword, X509KeyStorageFlags.Exportable);
+                    X509Certificate cert = new X509Certificate(certificatePath, certificatePassword, X509KeyStorageFlags.Exportable);
                     HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(urlMC);
                     webRequest.Method = "GET";
                     webRequest.ContentLength = 0;
@@ -253,7 +251,7 @@ namespace Fenlalio.Communication.Library.TimestampServicesDispatcherAgent
     /// Despite the name, it accepts only when the validation problem code is 0, so invalid server
     /// certificates are still rejected.
     /// </summary>
-    public class TrustAllCertificatePolicy : System.Net.ICertificatePolicy
+    public class TrustAllCertificatePolicy : ICertificatePolicy
     {
 
         public bool CheckValidationResult(ServicePoint sp, X509Certificate cert, WebRequest req,
